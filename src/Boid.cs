@@ -132,7 +132,9 @@ public class Boid : MonoBehaviour {
 		Quaternion orientation = Quaternion.Slerp(transform.rotation,
 				Quaternion.LookRotation(direction, Vector3.up),
 				orientationSmoothing * Time.deltaTime);
-		transform.rotation = orientation;
+		if (direction != Vector3.zero) {
+			transform.rotation = orientation;
+		}
 		// The wing flap rate scales with speed. For example, speed 4 with scale 0.5 plays Fly at
 		// double rate.
 		mesh.animation["Fly"].speed = rigidbody.velocity.magnitude * animationSpeedScale;

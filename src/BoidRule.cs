@@ -186,10 +186,9 @@ public class BoidRuleSeparation : BoidRule {
 			Vector3 boidPosition = rigidbody.position + rigidbody.velocity * predictionTime;
 			Vector3 direction = otherPosition - boidPosition;
 			float distance = direction.sqrMagnitude;
-			if (distance < separationDistanceSqr) {
+			// A neighbour at the same predicted position has no direction to push away from.
+			if (distance < separationDistanceSqr && distance > 0) {
 				distance = Mathf.Sqrt(distance);
-				// Two boids with the same predicted position give distance 0 and a division by
-				// zero here.
 				direction /= distance;
 				float responseFactor = Mathf.Pow(1 - distance / separationDistance, responseExponent);
 				separation -= responseFactor * direction;
