@@ -101,7 +101,7 @@ class Program {
 			AddBoid(0, new Vector3(i * 2.5f, 0, -6 - 2 * i), target.transform);
 			AddBoid(1, new Vector3(i - 1, 0, 17 - i), target.transform);
 		}
-		foreach (GameObject thing in objects.ToArray()) {
+		foreach (GameObject thing in objects) {
 			thing.SendMessage("Start");
 		}
 		boids[0].gameObject.SendMessage("OnDrawGizmosSelected");
