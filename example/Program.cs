@@ -98,7 +98,7 @@ class Program {
 		target.transform.position = new Vector3(0, 0, 20);
 		Body("rock", Vector3.zero, 2f).GetComponent<Rigidbody>().velocity = new Vector3(0, 0, -0.3f);
 		for (int i = 0; i < 3; i++) {
-			AddBoid(0, new Vector3(i * 2.5f, 0, -6 - 2 * i), target.transform);
+			AddBoid(0, new Vector3(i * 3, 0, -4 - 3 * i), target.transform);
 			AddBoid(1, new Vector3(i - 1, 0, 17 - i), target.transform);
 		}
 		foreach (GameObject thing in objects) {
