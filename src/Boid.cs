@@ -122,17 +122,17 @@ public class Boid : MonoBehaviour {
 			}
 		}
 
-		rigidbody.AddForce(accumulated);
-		// The speed limit is applied after the force is added, so the cap holds even when several
-		// rules add up.
-		rigidbody.velocity = Vector3.ClampMagnitude(rigidbody.velocity, maximumSpeed);
+		// The force goes straight into the velocity, as AddForce would only apply it in the physics
+		// step after the clamp. So the cap holds even when several rules add up.
+		rigidbody.velocity = Vector3.ClampMagnitude(
+				rigidbody.velocity + accumulated * Time.fixedDeltaTime / rigidbody.mass, maximumSpeed);
 
 		// At zero velocity this is the zero vector, which LookRotation cannot use as a facing.
 		Vector3 direction = rigidbody.velocity.normalized;
-		Quaternion orientation = Quaternion.Slerp(transform.rotation,
-				Quaternion.LookRotation(direction, Vector3.up),
-				orientationSmoothing * Time.deltaTime);
 		if (direction != Vector3.zero) {
+			Quaternion orientation = Quaternion.Slerp(transform.rotation,
+					Quaternion.LookRotation(direction, Vector3.up),
+					orientationSmoothing * Time.deltaTime);
 			transform.rotation = orientation;
 		}
 		// The wing flap rate scales with speed. For example, speed 4 with scale 0.5 plays Fly at

@@ -164,7 +164,7 @@ namespace UnityEngine {
 		public Vector3 right { get { return rotation * Vector3.right; } }
 	}
 
-	public enum ForceMode { Force, Impulse }
+	public enum ForceMode { Impulse }
 
 	public class Rigidbody : Component {
 		public Vector3 velocity;
@@ -173,9 +173,8 @@ namespace UnityEngine {
 
 		public Vector3 position { get { return transform.position; } set { transform.position = value; } }
 
-		public void AddForce(Vector3 force) { AddForce(force, ForceMode.Force); }
 		public void AddForce(Vector3 force, ForceMode mode) {
-			velocity += force / mass * (mode == ForceMode.Impulse ? 1 : Time.fixedDeltaTime);
+			velocity += force / mass;
 		}
 	}
 
