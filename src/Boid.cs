@@ -69,8 +69,7 @@ public class Boid : MonoBehaviour {
 
 		// The push is never negative, so a boid going faster than the rule's speed is not braked
 		// along that direction.
-		Vector3 steering = Vector3.ClampMagnitude(direction * magnitude, maximumForce);
-		return steering;
+		return Vector3.ClampMagnitude(direction * magnitude, maximumForce);
 	}
 
 
@@ -130,10 +129,9 @@ public class Boid : MonoBehaviour {
 		// At zero velocity this is the zero vector, which LookRotation cannot use as a facing.
 		Vector3 direction = rigidbody.velocity.normalized;
 		if (direction != Vector3.zero) {
-			Quaternion orientation = Quaternion.Slerp(transform.rotation,
+			transform.rotation = Quaternion.Slerp(transform.rotation,
 					Quaternion.LookRotation(direction, Vector3.up),
 					orientationSmoothing * Time.deltaTime);
-			transform.rotation = orientation;
 		}
 		// The wing flap rate scales with speed. For example, speed 4 with scale 0.5 plays Fly at
 		// double rate.
