@@ -101,7 +101,7 @@ public class BoidRuleObstacles : BoidRule {
 			// exponent makes the response come later and sharper.
 			float responseFactor = Mathf.Pow(1 - hit.distance / detectionDistance,
 					responseExponent);
-			return ((normal + side * riskFactor) * responseFactor);
+			return (normal + side * riskFactor) * responseFactor;
 		}
 		return Vector3.zero;
 	}
